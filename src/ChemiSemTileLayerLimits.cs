@@ -1,4 +1,4 @@
-using Rendario.Applications.Perseus.Base.Types;
+using Fei.Applications.Perseus.Base.Types;
 using Maps.Plugin.ChemiSem.Manager.Interfaces;
 using Maps.Plugin.SEM.API.Services.Interfaces;
 

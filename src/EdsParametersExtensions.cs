@@ -1,5 +1,5 @@
 using ChemiSemSal.EdsAnalysis.Interface;
-using Rendario.Applications.Perseus.Base.Types;
+using Fei.Applications.Perseus.Base.Types;
 using Maps.Plugin.ChemiSem.Manager.Elements;
 using Maps.Plugin.ChemiSem.Manager.Interfaces;
 using System;

@@ -232,7 +232,7 @@ namespace Maps.Plugin.ChemiSem.Manager
 
 						this.CurrentActivityDescription = $"Processing tile ({tile.Row + 1}, {tile.Column + 1})";
 
-						this.edsTileProcessing.ProcessTile(this.tileLayer, tile, edsParameters, edsAnalysisParameters);
+						this.edsTileProcessing.ProcessTile(this.tileLayer, tile, edsParameters, edsAnalysisParameters, false);
 						stepProcessBase += step;
 
 						// Progress never decreases, so a resumed run that starts lower than the
@@ -269,7 +269,7 @@ namespace Maps.Plugin.ChemiSem.Manager
 							tile,
 							edsParameters,
 							data,
-							edsAnalysisParameters.NormalizeMaps ? NormalizationAction.Calculate : NormalizationAction.Remove,
+							edsAnalysisParameters.NormalizeMaps ? NormalizationAction.Normalize : NormalizationAction.Denormalize,
 							this.cancellationTokenSource.Token);
 						stepProcessBase += step;
 

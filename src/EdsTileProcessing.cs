@@ -124,9 +124,9 @@ namespace Maps.Plugin.ChemiSem.Manager
                 var segmentationType = edsAnalysisParameters.SegmentationType;
 
                 Image segmentationImage = null;
-                // A segmentation image is only built for quant maps that use the internal training
-                // file. In every other case null is passed to Quantify.
-                if (createQuantMap && segmentationType == SegmentationType.InternalTrainingFile)
+                // A segmentation image is only built for quant maps that use object-based
+                // segmentation. In every other case null is passed to Quantify.
+                if (createQuantMap && segmentationType == SegmentationType.ObjectBased)
                 {
                     var overviewImagePath = imageDataService.GetTileFilePath(tileLayer.Guid, tile.Row, tile.Column, 0);
                     // The overview image is resized to the EDS scan resolution so that its pixels

@@ -50,7 +50,7 @@ namespace Maps.Plugin.ChemiSem.Manager
         /// <param name="edsDataPath">Path to eds data - *.sqlite file</param>
         /// <param name="resolution">Not reqirted for offline EDS analyzers. Required for online EDS analyzers because it explicitly sets the analysis resolution.</param>
         /// <returns>Processed EDS maps</returns>
-        public IEdsResult Quantify(string edsDataPath, Rendario.Applications.Perseus.Base.Types.ScanResolution resolution, IList<IElementDefinition> elementDefinitions,
+        public IEdsResult Quantify(string edsDataPath, Fei.Applications.Perseus.Base.Types.ScanResolution resolution, IList<IElementDefinition> elementDefinitions,
             ChemiSemSal.EdsAnalysis.Interface.Image imageForSegmentation, bool processCountMap, bool processQuantMap, bool processPhaseMap,
             ElementNumber countMapBinning, QuantMapsType quantMapsType)
         {
@@ -80,7 +80,7 @@ namespace Maps.Plugin.ChemiSem.Manager
 
             // Every element gets the same white color; the color is not carried into EdsMap, so it
             // does not affect the result.
-            var elementDefinitionsList = elementDefinitions.Select(e => new ElementDefinition(e.AtomicNumber, new ChemiSemSal.EdsAnalysis.Interface.Color(255, 255, 255)));
+            var elementDefinitionsList = elementDefinitions.Select(e => new ChemiSemSal.EdsAnalysis.Interface.ElementDefinition(e.AtomicNumber, new ChemiSemSal.EdsAnalysis.Interface.Color(255, 255, 255)));
 
             ChemiSemSal.EdsAnalysis.Interface.AnalysisParameters parameters =
                 new ChemiSemSal.EdsAnalysis.Interface.AnalysisParameters(elementDefinitionsList, quantMapParameters, countMapParameters);

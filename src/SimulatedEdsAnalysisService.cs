@@ -5,8 +5,7 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 using System.Threading;
-using ChemiSemSal.EdsAnalysis.Interface;
-using Rendario.Applications.Perseus.Base.Types;
+using Fei.Applications.Perseus.Base.Types;
 using Maps.Plugin.ChemiSem.Manager.Interfaces;
 using Maps.LoggingService;
 

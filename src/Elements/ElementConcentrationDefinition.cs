@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Windows.Media;
 using Fei.SharedProjects.EdsSettings.Definitions;
-using Maps.Plugin.ChemiSem.Manager.Extensions;
 using Element = Fei.SharedProjects.EdsSettings.Definitions.Element;
 
 namespace Maps.Plugin.ChemiSem.Manager.Elements;

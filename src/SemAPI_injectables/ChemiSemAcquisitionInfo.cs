@@ -1,3 +1,4 @@
+using Maps.Plugin.ChemiSem.Manager.Interfaces;
 using Maps.Plugin.SEM.API.Injectables;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Services.Layers.DataCache;
@@ -24,10 +25,10 @@ namespace Maps.Plugin.ChemiSem.Manager.SemAPI_injectables
         {
             // Only these properties change the image count, so other changes raise no event.
             if (e.PropertyName == nameof(EdsParameters.PerformEdsAcquisition)
-                || e.PropertyName == nameof(EdsParameters.Elements)
-                || e.PropertyName == nameof(EdsParameters.ProcessQuantMap)
-                || e.PropertyName == nameof(EdsParameters.ProcessCountMap)
-                || e.PropertyName == nameof(EdsParameters.ProcessPhaseMap))
+                || e.PropertyName == nameof(IEdsAnalysisParameters.Elements)
+                || e.PropertyName == nameof(IEdsAnalysisParameters.ProcessQuantMap)
+                || e.PropertyName == nameof(IEdsAnalysisParameters.ProcessCountMap)
+                || e.PropertyName == nameof(IEdsAnalysisParameters.ProcessPhaseMap))
             {
                 ExternalAcquisitionInfoChanged?.Invoke(this, EventArgs.Empty);
             }

@@ -1,0 +1,50 @@
+// Stand-in for the instrument value types (Fei.Common.Quantities, Fei.Types): times with units, dwell time, beam type.
+namespace Fei.Common.Quantities
+{
+    public enum TimeUnit
+    {
+        Seconds,
+        Milliseconds,
+        Microseconds,
+        Nanoseconds
+    }
+
+    public class Time
+    {
+        public Time(double value, TimeUnit unit)
+        {
+            Value = value;
+            Unit = unit;
+        }
+
+        public double Value { get; }
+        public TimeUnit Unit { get; }
+
+        public double Seconds => Value * Unit switch
+        {
+            TimeUnit.Milliseconds => 1e-3,
+            TimeUnit.Microseconds => 1e-6,
+            TimeUnit.Nanoseconds => 1e-9,
+            _ => 1
+        };
+
+        public override string ToString() => $"{Value} {Unit}";
+    }
+
+    // The time the beam stays on one pixel.
+    public class Dwell : Time
+    {
+        public Dwell(double value, TimeUnit unit) : base(value, unit)
+        {
+        }
+    }
+}
+
+namespace Fei.Types
+{
+    public enum BeamType
+    {
+        Electron,
+        Ion
+    }
+}
