@@ -16,7 +16,15 @@ using Maps.Plugins.Interfaces.Services;
 
 namespace Maps.Plugin.SEM.API
 {
-    public class SemPluginStandIn
+    // What the SEM plug-in hands to a plug-in that extends it.
+    public interface ISemPluginApi
+    {
+        ISemManager SemManager { get; }
+        ISemTileLayerLimits TileLayerLimits { get; }
+        void Register(object injectable);
+    }
+
+    public class SemPluginStandIn : ISemPluginApi
     {
         // The SEM plug-in's id: its tile layers carry it as PluginGuid.
         public static readonly Guid PluginGuid = new Guid("bb3b6396-7dbc-41da-810a-32b583f4d214");
@@ -31,6 +39,8 @@ namespace Maps.Plugin.SEM.API
 
         public SemManagerStandIn SemManager { get; } = new();
         public SemTileLayerLimits TileLayerLimits { get; } = new();
+        ISemManager ISemPluginApi.SemManager => SemManager;
+        ISemTileLayerLimits ISemPluginApi.TileLayerLimits => TileLayerLimits;
 
         // Takes any IExternal... implementation; one object may serve several injectable interfaces.
         public void Register(object injectable) => injectables.Add(injectable);
