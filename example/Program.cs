@@ -26,6 +26,8 @@ internal static class Program
             return 1;
         }
 
+        // Under Mono, OpenCV must load its own TIFF library before System.Drawing loads the system one.
+        OpenCvSharp.Cv2.GetVersionString();
         var host = new HostStandIn(Path.GetFullPath(values[0]));
         var sem = new SemPluginStandIn(host.ImageData);
         using var plugin = new ChemiSemManagerPlugin(host.Logging, host.Application, host.Layers, host.Configuration,

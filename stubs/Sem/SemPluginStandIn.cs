@@ -47,19 +47,16 @@ namespace Maps.Plugin.SEM.API
 
         public IEnumerable<T> GetInjectables<T>() => injectables.OfType<T>();
 
-        // Acquires the queued tiles of the tile layer (all tiles not yet acquired when none is queued) with the
-        // current electron scan settings at the tile's pixel size. Cancelling the token stops after the current
+        // Acquires the queued tiles of the tile layer (all tiles not yet acquired when none is queued), row by row,
+        // with the current electron scan settings at the tile's pixel size. Cancelling the token stops after the current
         // tile; a token cancelled during a tile's scan makes that scan Incomplete.
         public SemAcquisitionResult AcquireTileSet(ITileLayer tileLayer, CancellationToken cancellationToken)
         {
             var guid = tileLayer.Guid;
             var actions = GetInjectables<IExternalAcquisitionActions>().Where(a => a.ForTileSet(guid)).ToList();
-            var tiles = tileLayer.Tiles.Where(t => t.Queued).ToList();
-            if (tiles.Count == 0)
-            {
-                tiles = tileLayer.Tiles.Where(t => !t.Acquired).ToList();
-                tiles.ForEach(t => t.Queued = true);
-            }
+            var tiles = tileLayer.Tiles.OrderBy(t => t.Row).ThenBy(t => t.Column).ToList();
+            tiles = tiles.Any(t => t.Queued) ? tiles.Where(t => t.Queued).ToList() : tiles.Where(t => !t.Acquired).ToList();
+            tiles.ForEach(t => t.Queued = true);
 
             var imaging = SemManager.Imaging;
             var tileSettings = (ScanSettings)imaging.GetCurrentScanSettings(BeamType.Electron).Clone();
