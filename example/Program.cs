@@ -42,7 +42,7 @@ internal static class Program
         var edsParameters = plugin.TileLayerManager.GetEdsParameters(layer);
         edsParameters.PerformEdsAcquisition = true;
         edsParameters.CombineWithBseAcquisition = switches.Contains("--combined");
-        edsParameters.DwellTimeInSeconds = 1e-6;
+        edsParameters.DwellTimeInSeconds = 50e-6;
         var analysis = edsParameters.EdsAnalysisParameters;
         analysis.Elements = values.Skip(4).Select(int.Parse).ToList();
         bool anyMapType = switches.Any(s => s is "--count" or "--quant" or "--phase");

@@ -88,6 +88,8 @@ namespace Fei.Applications.Perseus.Plugin.SEM.Interoperability
                 }
             }
 
+            // The scan takes its time: dwell times pixels times frames.
+            System.Threading.Thread.Sleep(TimeSpan.FromSeconds(dwell.Seconds * pixels.Length * numberOfFrames));
             var image = new SemImage(beamType, resolution, dwell, numberOfFrames, pixels);
             GrabbedImages.Add(image);
             ImageGrabbed?.Invoke(this, image);
