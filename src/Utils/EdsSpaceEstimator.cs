@@ -157,7 +157,7 @@ namespace Maps.Plugin.ChemiSem.Manager.Utils
             // acquired or queued tiles.
             int numberOfAcquiredTiles = tileLayer.Tiles.Where(x => x.Acquired || x.Queued || x.InProgress).Count();
 
-            return value * numberOfChannels * acquisitionTimesCount * numberOfChannels * numberOfAcquiredTiles * edsParameters.EdsAnalysisParameters.Elements.Count;
+            return value * numberOfChannels * acquisitionTimesCount * numberOfAcquiredTiles * edsParameters.EdsAnalysisParameters.Elements.Count;
 
         }    
     }

@@ -42,7 +42,10 @@ namespace ChemiSemSal.EdsAcquisition.Interface
         // The most counts per second the detector delivers.
         public const long MaxThroughput = 100000;
 
-        public bool IsEnabled => true;
+        private bool disposed;
+
+        // The detector is available until its connection is closed (disposed).
+        public bool IsEnabled => !disposed;
 
         public ITileAcquisition Prepare()
         {
@@ -50,9 +53,7 @@ namespace ChemiSemSal.EdsAcquisition.Interface
             return new TileAcquisition();
         }
 
-        public void Dispose()
-        {
-        }
+        public void Dispose() => disposed = true;
     }
 
     public static class AcquisitionHelper
