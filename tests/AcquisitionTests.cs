@@ -275,17 +275,7 @@ namespace Maps.Plugin.ChemiSem.Manager.Tests
             Assert.Equal(layer.Guid, tileSet.TileLayerGuid);
             Assert.Equal((sum, sum / 2), (tileSet.EdsCounts.TileSet.CountSum, tileSet.EdsCounts.TileSet.AverageCountsPerTile));
         }
-    }
 
-    // The detector library logs to the last registered logger (a static), so this runs alone.
-    [CollectionDefinition(nameof(DetectorLoggingTests), DisableParallelization = true)]
-    public class DetectorLoggingCollection
-    {
-    }
-
-    [Collection(nameof(DetectorLoggingTests))]
-    public class DetectorLoggingTests
-    {
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
