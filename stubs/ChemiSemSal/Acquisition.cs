@@ -39,9 +39,6 @@ namespace ChemiSemSal.EdsAcquisition.Interface
 
     public sealed class AcquisitionService : IAcquisitionService
     {
-        // The most counts per second the detector delivers.
-        public const long MaxThroughput = 100000;
-
         private bool disposed;
 
         // The detector is available until its connection is closed (disposed).

@@ -1,7 +1,6 @@
 // Stand-in for the EDS detector library's analysis side (ChemiSemSal.EdsAnalysis.Interface): loads a tile's raw event
 // stream and makes gross count and quant maps of the requested elements at the segmentation image's resolution.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using ChemiSemSal.EdsAcquisition.Interface;

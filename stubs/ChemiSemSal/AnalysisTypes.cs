@@ -61,12 +61,9 @@ namespace ChemiSemSal.EdsAnalysis.Interface
         public ElementDefinition(int atomicNumber, Color color)
         {
             AtomicNumber = atomicNumber;
-            Color = color;
         }
 
         public int AtomicNumber { get; }
-
-        public Color Color { get; }
     }
 
     public sealed class SolidColorAssignment

@@ -14,7 +14,7 @@ namespace Maps.Plugins.Interfaces
     {
         Guid Guid { get; }
         Guid PluginGuid { get; }
-        string DisplayName { get; set; }
+        string DisplayName { get; }
     }
 
     public interface IMultiChannelVisibleLayer : ILayer
@@ -88,10 +88,9 @@ namespace Maps.Plugins.Interfaces
         private readonly Dictionary<string, string> metadata = new();
         private readonly MultiChannelLayer layer;
 
-        public ChannelDefinition(MultiChannelLayer layer, ushort minValue, ushort maxValue)
+        public ChannelDefinition(MultiChannelLayer layer, ushort maxValue)
         {
             this.layer = layer;
-            MinValue = minValue;
             MaxValue = maxValue;
         }
 
@@ -102,7 +101,6 @@ namespace Maps.Plugins.Interfaces
         public Color IntensityColor { get; set; } = Colors.White;
         public bool IsAdditive { get; set; }
         public bool DisplayNameLocked { get; set; }
-        public ushort MinValue { get; }
         public ushort MaxValue { get; }
         public IReadOnlyDictionary<string, string> Metadata => metadata;
 
@@ -148,7 +146,7 @@ namespace Maps.Plugins.Interfaces
         {
             this.displayName = displayName;
             PluginGuid = pluginGuid;
-            AddChannel(new ChannelDefinition(this, byte.MinValue, byte.MaxValue) { DisplayName = firstChannelName });
+            AddChannel(new ChannelDefinition(this, byte.MaxValue) { DisplayName = firstChannelName });
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -172,7 +170,7 @@ namespace Maps.Plugins.Interfaces
         public IList<IChannelDefinition> ChannelDefinitions => channels.AsReadOnly();
         public IList<IChannelGroup> ChannelGroups => groups.AsReadOnly();
 
-        public IChannelDefinition CreateChannel(ushort minValue, ushort maxValue) => new ChannelDefinition(this, minValue, maxValue);
+        public IChannelDefinition CreateChannel(ushort minValue, ushort maxValue) => new ChannelDefinition(this, maxValue);
 
         // Channels are only appended, so a channel's index (its image files) stays until a channel is deleted.
         public void AddChannel(IChannelDefinition channel)
@@ -221,7 +219,7 @@ namespace Maps.Plugins.Interfaces
 
     public class ImageLayer : MultiChannelLayer, IImageLayer
     {
-        public ImageLayer(string displayName, Guid pluginGuid = default) : base(displayName, pluginGuid, "Image")
+        public ImageLayer(string displayName) : base(displayName, default, "Image")
         {
         }
     }
@@ -260,8 +258,8 @@ namespace Maps.Plugins.Interfaces
         private Tile[,] tiles;
 
         public TileLayer(string displayName, Guid pluginGuid, uint columns, uint rows, int tilePixelWidth, int tilePixelHeight,
-            PixelFormat pixelFormat, string firstChannelName = "Electron")
-            : base(displayName, pluginGuid, firstChannelName)
+            PixelFormat pixelFormat)
+            : base(displayName, pluginGuid, "Electron")
         {
             TilePixelWidth = tilePixelWidth;
             TilePixelHeight = tilePixelHeight;

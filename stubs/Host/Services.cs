@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Xml;
-using Maps.Plugins.Interfaces;
 
 namespace Maps.Plugins.Interfaces.Services
 {
@@ -204,8 +203,6 @@ namespace Maps.Plugins.Interfaces.Services
         public event EventHandler<TileLayerEventArgs> TileLayerReset;
         public event EventHandler<TileLayerResizedEventArgs> TileLayerResized;
         public event EventHandler<ChannelGroupChangeEventArgs> ChannelGroupPropertyChanged;
-
-        public IReadOnlyList<ILayer> Layers => layers.AsReadOnly();
 
         public T AddLayer<T>(T layer) where T : MultiChannelLayer
         {

@@ -2,7 +2,6 @@
 // its tile layer, the plug-in parameters objects and their serialized strings; the service has the active one.
 using System;
 using System.Collections.Generic;
-using Maps.Plugins.Interfaces.Services;
 
 namespace Maps.Plugins.Interfaces
 {
@@ -35,7 +34,7 @@ namespace Maps.Plugins.Interfaces
         public string Mode { get; }
         public string DisplayName { get; set; }
         public bool IsDefault { get; set; }
-        public ITileLayer TileLayer { get; set; }
+        public ITileLayer TileLayer { get; }
         public object PluginParametersObject { get; set; }
         public IReadOnlyDictionary<Guid, object> ExternalPluginParameters => externalPluginParameters;
         public IDictionary<Guid, string> SerializedExternalPluginParameters { get; } = new Dictionary<Guid, string>();

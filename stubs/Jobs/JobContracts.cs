@@ -82,8 +82,5 @@ namespace Maps.Common.PerseusBase
 
     public class WarningEventArgs : EventArgs
     {
-        public WarningEventArgs(string message) => Message = message;
-
-        public string Message { get; }
     }
 }

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Maps.Common.PerseusBase;
 using Maps.Plugins.Data.Job;
-using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services;
 
 namespace Maps.Plugins.Services.JobEngine

@@ -14,8 +14,6 @@ namespace Fei.Applications.Perseus.Base.Types
 
         [DataMember] public int Width { get; private set; }
         [DataMember] public int Height { get; private set; }
-
-        public override string ToString() => $"{Width}x{Height}";
     }
 
     public class Limits<T>
@@ -34,23 +32,18 @@ namespace Fei.Applications.Perseus.Base.Types
         public T Max { get; set; }
     }
 
-    // A disk-space estimate in bytes: what is already acquired, the total expected, and its precision.
+    // A disk-space estimate in bytes: of what is already acquired, the total expected and its precision, only the
+    // total is kept (nothing reads the others).
     public class DataSize
     {
         public DataSize(long acquired, long total, long precision)
         {
-            Acquired = acquired;
             Total = total;
-            Precision = precision;
         }
 
-        public long Acquired { get; }
         public long Total { get; }
-        public long Precision { get; }
 
         public static DataSize operator +(DataSize a, DataSize b) =>
-            new DataSize(a.Acquired + b.Acquired, a.Total + b.Total, a.Precision + b.Precision);
-
-        public override string ToString() => $"{Acquired}/{Total} B";
+            new DataSize(0, a.Total + b.Total, 0);
     }
 }

@@ -4,9 +4,7 @@ namespace Fei.Common.Quantities
     public enum TimeUnit
     {
         Seconds,
-        Milliseconds,
-        Microseconds,
-        Nanoseconds
+        Microseconds
     }
 
     public class Time
@@ -22,13 +20,9 @@ namespace Fei.Common.Quantities
 
         public double Seconds => Value * Unit switch
         {
-            TimeUnit.Milliseconds => 1e-3,
             TimeUnit.Microseconds => 1e-6,
-            TimeUnit.Nanoseconds => 1e-9,
             _ => 1
         };
-
-        public override string ToString() => $"{Value} {Unit}";
     }
 
     // The time the beam stays on one pixel.
@@ -44,7 +38,6 @@ namespace Fei.Types
 {
     public enum BeamType
     {
-        Electron,
-        Ion
+        Electron
     }
 }

@@ -14,8 +14,6 @@ namespace Fei.Applications.SAL
 
         public int Width { get; }
         public int Height { get; }
-
-        public override string ToString() => $"{Width}x{Height}";
     }
 
     public class ScanSettings : ICloneable

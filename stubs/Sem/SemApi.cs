@@ -94,8 +94,8 @@ namespace Maps.Plugin.SEM.API.Services.Interfaces
     // The stand-in microscope's limits: horizontal field width in metres, frames, dwell in seconds.
     public class SemTileLayerLimits : ISemTileLayerLimits
     {
-        public Limits<double> TileHfwLimits { get; set; } = new Limits<double>(1e-7, 5e-3);
-        public Limits<uint> NumberOfFramesLimits { get; set; } = new Limits<uint>(1, 1024);
-        public Limits<double> DwellTimeSecondsLimits { get; set; } = new Limits<double>(25e-9, 1e-3);
+        public Limits<double> TileHfwLimits { get; } = new Limits<double>(1e-7, 5e-3);
+        public Limits<uint> NumberOfFramesLimits { get; } = new Limits<uint>(1, 1024);
+        public Limits<double> DwellTimeSecondsLimits { get; } = new Limits<double>(25e-9, 1e-3);
     }
 }

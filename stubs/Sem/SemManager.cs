@@ -24,16 +24,14 @@ namespace Fei.Applications.Perseus.Plugin.SEM.Interoperability
     // One grabbed 8-bit grayscale frame, rows top to bottom, with the settings it was scanned with.
     public class SemImage
     {
-        public SemImage(BeamType beamType, ScanResolution resolution, Dwell dwell, uint numberOfFrames, byte[] pixels)
+        public SemImage(ScanResolution resolution, Dwell dwell, uint numberOfFrames, byte[] pixels)
         {
-            BeamType = beamType;
             Resolution = resolution;
             Dwell = dwell;
             NumberOfFrames = numberOfFrames;
             Pixels = pixels;
         }
 
-        public BeamType BeamType { get; }
         public ScanResolution Resolution { get; }
         public Dwell Dwell { get; }
         public uint NumberOfFrames { get; }
@@ -90,7 +88,7 @@ namespace Fei.Applications.Perseus.Plugin.SEM.Interoperability
 
             // The scan takes its time: dwell times pixels times frames.
             System.Threading.Thread.Sleep(TimeSpan.FromSeconds(dwell.Seconds * pixels.Length * numberOfFrames));
-            var image = new SemImage(beamType, resolution, dwell, numberOfFrames, pixels);
+            var image = new SemImage(resolution, dwell, numberOfFrames, pixels);
             GrabbedImages.Add(image);
             ImageGrabbed?.Invoke(this, image);
             return image;

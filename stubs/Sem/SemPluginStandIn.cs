@@ -26,9 +26,6 @@ namespace Maps.Plugin.SEM.API
 
     public class SemPluginStandIn : ISemPluginApi
     {
-        // The SEM plug-in's id: its tile layers carry it as PluginGuid.
-        public static readonly Guid PluginGuid = new Guid("bb3b6396-7dbc-41da-810a-32b583f4d214");
-
         private readonly IImageDataService imageDataService;
         private readonly List<object> injectables = new();
 

@@ -26,8 +26,6 @@ namespace System.Windows.Media
         public static bool operator ==(Color left, Color right) => left.Equals(right);
 
         public static bool operator !=(Color left, Color right) => !left.Equals(right);
-
-        public override string ToString() => $"#{A:X2}{R:X2}{G:X2}{B:X2}";
     }
 
     public static class Colors
@@ -50,35 +48,20 @@ namespace System.Windows.Media
         }
     }
 
-    public struct PixelFormat : IEquatable<PixelFormat>
+    public struct PixelFormat
     {
-        private readonly string name;
-
-        internal PixelFormat(string name, int bitsPerPixel)
+        internal PixelFormat(int bitsPerPixel)
         {
-            this.name = name;
             BitsPerPixel = bitsPerPixel;
         }
 
         public int BitsPerPixel { get; }
-
-        public bool Equals(PixelFormat other) => name == other.name;
-
-        public override bool Equals(object obj) => obj is PixelFormat other && Equals(other);
-
-        public override int GetHashCode() => name?.GetHashCode() ?? 0;
-
-        public static bool operator ==(PixelFormat left, PixelFormat right) => left.Equals(right);
-
-        public static bool operator !=(PixelFormat left, PixelFormat right) => !left.Equals(right);
-
-        public override string ToString() => name;
     }
 
     public static class PixelFormats
     {
-        public static PixelFormat Gray8 { get; } = new PixelFormat("Gray8", 8);
+        public static PixelFormat Gray8 { get; } = new PixelFormat(8);
 
-        public static PixelFormat Gray16 { get; } = new PixelFormat("Gray16", 16);
+        public static PixelFormat Gray16 { get; } = new PixelFormat(16);
     }
 }
