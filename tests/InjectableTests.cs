@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using ChemiSemSal.EdsAcquisition.Interface;
 using ChemiSemSal.EdsAnalysis.Interface;
 using Fei.Applications.Perseus.Base.Types;
-using Fei.SharedProjects.Contracts.ChemiSem.General;
 using Maps.Plugin.ChemiSem.Manager.Interfaces;
 using Maps.Plugin.SEM.API.Injectables;
 using Maps.Plugins.Interfaces;
