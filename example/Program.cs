@@ -52,7 +52,17 @@ internal static class Program
         analysis.NormalizeMaps = switches.Contains("--normalize");
         analysis.StoreEdsData = switches.Contains("--store-raw");
 
-        var result = sem.AcquireTileSet(layer, CancellationToken.None);
+        SemAcquisitionResult result;
+        try
+        {
+            result = sem.AcquireTileSet(layer, CancellationToken.None);
+        }
+        catch (EdsAcquisitionException ex)
+        {
+            Console.WriteLine($"Acquisition failed: {ex.Message}");
+            return 1;
+        }
+
         int jobs = host.Jobs.RunQueuedJobs();
         Console.WriteLine($"Acquisition: {result}; reprocessing jobs run: {jobs}; EDS processing completed: {edsParameters.EdsProcessingCompleted}");
 

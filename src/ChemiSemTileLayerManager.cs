@@ -97,7 +97,7 @@ namespace Maps.Plugin.ChemiSem.Manager
         public double EstimateSingleTileAcquisitionTime(ITileLayer tileLayer)
         {
             var edsParameters = GetEdsParameters(tileLayer);
-            if (edsParameters != null)
+            if (edsParameters?.PerformEdsAcquisition == true)
             {
                 var acqTimeInSeconds = 0.0;
                 // When combined with BSE acquisition, the EDS dwell is taken as part of the BSE

@@ -6,6 +6,7 @@ namespace Maps.Plugin.ChemiSem.Manager
   using Maps.Plugins.Interfaces.Services;
   using System;
   using System.Collections.Generic;
+  using System.Globalization;
   using System.IO;
   using SystemWrapper.IO;
   using System.Linq;
@@ -561,8 +562,8 @@ namespace Maps.Plugin.ChemiSem.Manager
             if (yamlSpectrumDictionry != null &&
                 yamlSpectrumDictionry.TryGetValue("dead_time", out var yamlDeadTime) &&
                 yamlSpectrumDictionry.TryGetValue("real_time", out var yamlRealTime) &&
-                double.TryParse(yamlDeadTime as string, out var deadTime) &&
-                double.TryParse(yamlRealTime as string, out var realTime))
+                double.TryParse(yamlDeadTime as string, NumberStyles.Float, CultureInfo.InvariantCulture, out var deadTime) &&
+                double.TryParse(yamlRealTime as string, NumberStyles.Float, CultureInfo.InvariantCulture, out var realTime))
             {
               // The ratio is rounded to four decimals before scaling, so the result keeps two
               // decimals as a percentage. For example, dead 0.123456 over real 1.0 gives 0.1235

@@ -7,7 +7,8 @@ namespace Maps.Plugin.ChemiSem.Manager
 {
     /// <summary>
     /// EDS settings and processing state of one tile layer, kept in the tile-layer data cache and in
-    /// templates. Changes of the analysis parameters are raised again under their own names.
+    /// templates. Changes of the analysis parameters are raised again under their own names and as a change of
+    /// EdsAnalysisParameters.
     /// </summary>
     [DataContract(IsReference = true)]
     [KnownType(typeof(EdsAnalysisParameters))]
@@ -85,6 +86,7 @@ namespace Maps.Plugin.ChemiSem.Manager
         private void EdsAnalysisParameters_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             OnPropertyChanged(e.PropertyName);
+            OnPropertyChanged(nameof(EdsAnalysisParameters));
         }
     }
 }

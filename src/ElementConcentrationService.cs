@@ -4,6 +4,7 @@ using Maps.Plugin.ChemiSem.Manager.Interfaces;
 using Maps.Plugins.Interfaces;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Threading.Tasks;
 using System.Windows.Media;
 using Maps.Common.Various;
@@ -83,8 +84,8 @@ namespace Maps.Plugin.ChemiSem.Manager
                             if (!kvp.Value.Metadata.ContainsKey(MaxValueKey) ||
                                 !kvp.Value.Metadata.ContainsKey(IsNormalizedKey) ||
                                 !bool.Parse(kvp.Value.Metadata[IsNormalizedKey]) ||
-                                !float.TryParse(kvp.Value.Metadata[MaxValueKey], out var maxValue) ||
-                                !float.TryParse(kvp.Value.Metadata[MaxNormalizationFactorKey], out var maxNormalizationFactor))
+                                !float.TryParse(kvp.Value.Metadata[MaxValueKey], NumberStyles.Float, CultureInfo.InvariantCulture, out var maxValue) ||
+                                !float.TryParse(kvp.Value.Metadata[MaxNormalizationFactorKey], NumberStyles.Float, CultureInfo.InvariantCulture, out var maxNormalizationFactor))
                             {
                                 continue;
                             }

@@ -62,7 +62,8 @@ namespace Maps.Plugin.ChemiSem.Manager.Tests
             validation.UnWatchCurrentTileLayer();
             test.Parameters(second).NumberOfFrames = 2;
 
-            Assert.Equal(new[] { first.Guid, second.Guid }, requested);
+            // an analysis change comes under its own name and as EdsAnalysisParameters
+            Assert.Equal(new[] { first.Guid, second.Guid, second.Guid }, requested);
         }
 
         [Fact]
@@ -91,13 +92,18 @@ namespace Maps.Plugin.ChemiSem.Manager.Tests
             test.Parameters(layer).DwellTimeInSeconds = 1e-3;
             test.Parameters(layer).CombineWithBseAcquisition = true;
             test.Parameters(layer).CombineWithBseAcquisition = false;
+            test.Parameters(layer).EdsAnalysisParameters.Elements = new List<int> { 26, 29 };
             test.Parameters(other).DwellTimeInSeconds = 1e-3;
             test.Host.Selection.CurrentLayer = other;
             test.Parameters(layer).NumberOfFrames = 2;
 
-            Assert.Equal(new[] { layer.Guid, layer.Guid, layer.Guid }, changed);
+            Assert.Equal(Enumerable.Repeat(layer.Guid, 4), changed);
             // 1 ms x 2 frames x 16 x 16 pixels; no processing time below 500 pixels
             Assert.Equal(0.512, estimation.GetEstimatedTimeForTile(layer.Guid).TotalSeconds, 3);
+
+            test.Parameters(other).PerformEdsAcquisition = false;
+            Assert.Equal(other.Guid, changed.Last());
+            Assert.Equal(0, estimation.GetEstimatedTimeForTile(other.Guid).TotalSeconds);
         }
 
         // Tile 1000 x 1000, separate scan 500 x 250 at 1 us (0.125 s), 3 elements (factor 0.5).

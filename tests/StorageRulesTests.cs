@@ -1,7 +1,9 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Media;
 using Fei.Applications.Perseus.Base.Types;
 using Maps.Common.PerseusBase;
@@ -150,6 +152,35 @@ namespace Maps.Plugin.ChemiSem.Manager.Tests
             }
 
             Assert.Equal(expected, test.Plugin.StatisticsService.GetStatisticsForTile(layer, layer.Tiles[0, 0]).DetectorDeadTime, 6);
+        }
+
+        [Fact]
+        public async Task Numbers_ReadTheSameUnderADecimalCommaCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                using var test = new TestHost();
+                var layer = test.CreateEdsLayer(1, 1, 26);
+                var folder = Directory.CreateDirectory(AcquisitionTests.TileFolder(test, layer, layer.Tiles[0, 0])).FullName;
+                File.WriteAllText(Path.Combine(folder, "metadata.yml"), "spectrum:\n  real_time: 2.0\n  dead_time: 0.246912\n");
+                Assert.Equal(12.35, test.Plugin.StatisticsService.GetStatisticsForTile(layer, layer.Tiles[0, 0]).DetectorDeadTime, 6);
+
+                var image = test.Host.CreateImageLayer("Image");
+                test.Plugin.ChannelsManager.PrepareTileLayerChannelsIfNeeded(image, new EdsAnalysisParameters { Elements = new List<int> { 29 }, ProcessQuantMap = true });
+                var channel = test.Plugin.ChannelsManager.GetElementChannelsForMap(image, EdsMapType.Quant)[29];
+                channel.SetMetadata("MaxValue", "0.04");
+                channel.SetMetadata("Normalized", "True");
+                channel.SetMetadata("MaxNormalizationFactor", "0.5");
+                var list = await test.Plugin.ConcentrationService.ConstructElementListEntries(image, null);
+                Assert.Equal(4d, list.Single().TileConcentration);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+                CultureInfo.DefaultThreadCurrentCulture = null;
+            }
         }
 
         [Fact]

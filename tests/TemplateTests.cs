@@ -37,7 +37,7 @@ namespace Maps.Plugin.ChemiSem.Manager.Tests
             var names = new List<string>();
             back.PropertyChanged += (_, e) => names.Add(e.PropertyName);
             back.EdsAnalysisParameters.NormalizeMaps = false;
-            Assert.Equal(new[] { nameof(IEdsAnalysisParameters.NormalizeMaps) }, names);
+            Assert.Equal(new[] { nameof(IEdsAnalysisParameters.NormalizeMaps), nameof(EdsParameters.EdsAnalysisParameters) }, names);
         }
 
         [Fact]
