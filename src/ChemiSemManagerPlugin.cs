@@ -103,8 +103,8 @@ namespace Maps.Plugin.ChemiSem.Manager
 
         public void Dispose()
         {
-            (edsAcquisitionService as IDisposable)?.Dispose();
-            (edsAnalysisService as IDisposable)?.Dispose();
+            edsAcquisitionService.Dispose();
+            edsAnalysisService.Dispose();
         }
     }
 }

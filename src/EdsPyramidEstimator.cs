@@ -21,7 +21,7 @@ namespace Maps.Plugin.ChemiSem.Manager
         public Task<Int64> CalculatePyramidEstimate(ITileLayer tileLayer)
         {
             var elementChannels = tileLayer.ChannelDefinitions.Count(c => c.Metadata?.Any(kv => kv.Key == ElementMetadataKey) ?? false);
-            var bytesPerPixel = Math.Max(1, (tileLayer.PixelFormat.BitsPerPixel + 7) / 8);
+            var bytesPerPixel = (tileLayer.PixelFormat.BitsPerPixel + 7) / 8;
             long tiles = tileLayer.Tiles.Count(t => t.Acquired || t.Queued);
 
             long levelPixels = tiles * tileLayer.TilePixelWidth * tileLayer.TilePixelHeight;

@@ -38,7 +38,7 @@ namespace Maps.Plugin.ChemiSem.Manager
 
         public void WriteAndUpdateStats(ITileLayer tileLayer, ITile tile, double acquiredCounts)
         {
-            var numberOfFrames = Math.Max(1u, tileLayerDataCache.GetParameters(tileLayer)?.NumberOfFrames ?? 1u);
+            var numberOfFrames = tileLayerDataCache.GetParameters(tileLayer)?.NumberOfFrames ?? 1u;
             var counts = (long)acquiredCounts;
             // The saved statistics hold the tile set sum and this tile's earlier counts, which a
             // re-acquired tile replaces.
@@ -46,7 +46,7 @@ namespace Maps.Plugin.ChemiSem.Manager
             var tileSetCounts = statistics.EdsCounts.TileSet;
             tileSetCounts.CountSum += counts - statistics.EdsCounts.Tile.AcquiredCounts;
             var acquiredTiles = tileLayer.Tiles.Count(t => t.Acquired || (t.Row == tile.Row && t.Column == tile.Column));
-            tileSetCounts.AverageCountsPerTile = tileSetCounts.CountSum / Math.Max(1, acquiredTiles);
+            tileSetCounts.AverageCountsPerTile = tileSetCounts.CountSum / acquiredTiles;
 
             statistics.TileLayerGuid = tileLayer.Guid;
             statistics.EdsCounts.Tile.AcquiredCounts = counts;

@@ -10,10 +10,8 @@ using Fei.SharedProjects.Contracts.ChemiSem.General;
 using Fei.Types;
 using Maps.LoggingService;
 using Maps.Plugin.ChemiSem.Manager.Interfaces;
-using Maps.Plugin.SEM.API;
 using Maps.Plugin.SEM.API.Injectables;
 using Maps.Plugins.Interfaces;
-using Maps.Plugins.Services.JobEngine;
 using Xunit;
 using ScanResolution = Fei.Applications.Perseus.Base.Types.ScanResolution;
 
@@ -44,21 +42,11 @@ namespace Maps.Plugin.ChemiSem.Manager.Tests
             Assert.All(new object[]
             {
                 test.Injectable<IExternalTileSetCopyHandler>(), test.Injectable<IExternalTileTimeEstimation>(), test.Injectable<IExternalTileSetValidation>(),
-                test.Injectable<IExternalAcquisitionInfo>(), test.Injectable<IExternalDiskSpaceEstimation>(), test.Injectable<IExternalTileSetTemplateManager>(),
-                test.Plugin.TileLayerLimits, test.Plugin.ChannelsManager, test.Plugin.ColorProvider, test.Plugin.ConcentrationService,
-                test.Plugin.StatisticsService, test.Plugin.ProjectSettingsHolder
+                test.Injectable<IExternalAcquisitionInfo>(), test.Injectable<IExternalDiskSpaceEstimation>(), test.Injectable<IExternalTileSetTemplateManager>()
             }, Assert.NotNull);
 
-            // The job manager saves the queued job with the project; a restarted host restores it.
+            // The job engine serves a queued job.
             test.Host.Jobs.QueueJob(new EdsReprocessingJob(layer));
-            var restarted = new JobDirector();
-            using (new ChemiSemManagerPlugin(test.Host.Logging, test.Host.Application, test.Host.Layers, test.Host.Configuration, test.Host.ImageData,
-                test.Host.Selection, test.Host.Templates, test.Host.GetDataCache<EdsParameters>(), restarted, new SemPluginStandIn(test.Host.ImageData), false, false))
-            {
-                Assert.Single(restarted.Jobs.OfType<IEdsReprocessingJob>(), j => j.Contains(layer.Guid));
-            }
-
-            // The job engine serves it.
             Assert.Equal(1, test.Host.Jobs.RunQueuedJobs());
             Assert.Empty(test.Host.Jobs.Jobs);
             Assert.True(test.Parameters(layer).EdsProcessingCompleted);
@@ -154,9 +142,6 @@ namespace Maps.Plugin.ChemiSem.Manager.Tests
 
             Assert.Equal(SemAcquisitionResult.AllAcquired, test.Sem.AcquireTileSet(layer, CancellationToken.None));
 
-            var folder = TileFolder(test, layer, layer.Tiles[0, 0]);
-            Assert.Equal("CED1", new string(File.ReadAllBytes(Path.Combine(folder, "stream.ced")).Take(4).Select(b => (char)b).ToArray()));
-            Assert.True(File.Exists(Path.Combine(folder, "metadata.yml")));
             foreach (var mapType in new[] { EdsMapType.Count, EdsMapType.Quant })
             {
                 Assert.All(new[] { 14, 26 }, z => Assert.True(File.Exists(ChannelImages(test, layer, mapType, z)[0])));

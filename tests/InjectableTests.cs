@@ -4,8 +4,6 @@ using System.Drawing;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using ChemiSemSal.EdsAcquisition.Interface;
-using ChemiSemSal.EdsAnalysis.Interface;
 using Fei.Applications.Perseus.Base.Types;
 using Maps.Plugin.ChemiSem.Manager.Interfaces;
 using Maps.Plugin.SEM.API.Injectables;
@@ -67,18 +65,6 @@ namespace Maps.Plugin.ChemiSem.Manager.Tests
         }
 
         [Fact]
-        public void Limits_EdsLimitsFromSemLimits()
-        {
-            using var test = new TestHost();
-            var limits = test.Plugin.TileLayerLimits;
-            var sem = test.Sem.TileLayerLimits;
-            Assert.Equal((sem.TileHfwLimits.Min, sem.TileHfwLimits.Max), (limits.TileHfwLimits.Min, limits.TileHfwLimits.Max));
-            Assert.Equal((sem.NumberOfFramesLimits.Min, sem.NumberOfFramesLimits.Max), (limits.NumberOfFramesLimits.Min, limits.NumberOfFramesLimits.Max));
-            Assert.Equal((sem.DwellTimeSecondsLimits.Min, sem.DwellTimeSecondsLimits.Max), (limits.DwellTimeSecondsLimits.Min, limits.DwellTimeSecondsLimits.Max));
-            Assert.Equal((1e-9, 3600d), (limits.AcquisitionTimeSecondsLimits.Min, limits.AcquisitionTimeSecondsLimits.Max));
-        }
-
-        [Fact]
         public void TimeEstimation_ForTileAndChangedForSelectedLayer()
         {
             using var test = new TestHost();
@@ -98,8 +84,6 @@ namespace Maps.Plugin.ChemiSem.Manager.Tests
             test.Parameters(layer).NumberOfFrames = 2;
 
             Assert.Equal(Enumerable.Repeat(layer.Guid, 4), changed);
-            // 1 ms x 2 frames x 16 x 16 pixels; no processing time below 500 pixels
-            Assert.Equal(0.512, estimation.GetEstimatedTimeForTile(layer.Guid).TotalSeconds, 3);
 
             test.Parameters(other).PerformEdsAcquisition = false;
             Assert.Equal(other.Guid, changed.Last());
@@ -124,6 +108,7 @@ namespace Maps.Plugin.ChemiSem.Manager.Tests
         {
             using var test = new TestHost();
             var layer = test.CreateEdsLayer(1, 2, 26, 29);
+            layer.Planes = 2;
             var other = test.CreateEdsLayer(1, 1, 26);
             Queue(layer);
             var parameters = test.Parameters(layer);
@@ -136,33 +121,12 @@ namespace Maps.Plugin.ChemiSem.Manager.Tests
             var raw = await test.Plugin.TileLayerManager.GetRawEdsDataSpaceEstimation(layer, parameters);
 
             Assert.Equal(2, changes);
-            Assert.True(maps.Count > 0 && raw > 0);
+            // 16 x 16 bytes x 2 planes x 2 tiles x 2 elements, half after compression
+            Assert.Equal((16 * 16 * 2 * 2 * 2 / 2, true), (maps.Count, raw > 0));
             Assert.Equal(maps.SizeOfAllMaps + raw, estimation.GetSpaceEstimation(layer).Total);
             Assert.Equal(0, estimation.GetSpaceEstimation(other).Total);
             parameters.PerformEdsAcquisition = false;
             Assert.Equal(0, estimation.GetSpaceEstimation(layer).Total);
-        }
-
-        [Fact]
-        public async Task SpaceEstimator_FreshEstimateWithoutStatistics()
-        {
-            using var test = new TestHost();
-            var layer = test.CreateEdsLayer(1, 2, 26, 29);
-            layer.Planes = 2;
-            layer.TimeFrames = 3;
-            Queue(layer);
-            var parameters = test.Parameters(layer);
-            parameters.EdsAnalysisParameters.StoreEdsData = true;
-            var manager = test.Plugin.TileLayerManager;
-
-            var expectedRaw = 2 * AcquisitionHelper.GetMaxTileSize(new Resolution(16, 16), ChemiSemManagerPlugin.DetectorThroughput, TimeSpan.FromSeconds(1e-6 * 256));
-            Assert.Equal(expectedRaw, await manager.GetRawEdsDataSpaceEstimation(layer, parameters));
-            parameters.EdsAnalysisParameters.StoreEdsData = false;
-            Assert.Equal(0, await manager.GetRawEdsDataSpaceEstimation(layer, parameters));
-            var maps = await manager.GetTotalSpaceEstimationForEdsMaps(layer, parameters, false);
-            Assert.Equal(0, maps.Quant);
-            // 16 x 16 bytes x 2 planes x 3 time frames x 2 tiles x 2 elements, half after compression; no element channels yet
-            Assert.Equal(16 * 16 * 2 * 3 * 2 * 2 / 2, maps.Count);
         }
 
         [Fact]

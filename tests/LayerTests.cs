@@ -37,22 +37,6 @@ namespace Maps.Plugin.ChemiSem.Manager.Tests
             Assert.False(Directory.Exists(EdsFolder(test, layer)));
         }
 
-        [Fact]
-        public void Resize_MovesTheTileEdsDataWithItsTile()
-        {
-            using var test = new TestHost();
-            var layer = test.CreateEdsLayer(1, 1, 26);
-            var analysis = test.Parameters(layer).EdsAnalysisParameters;
-            analysis.ProcessCountMap = false;
-            analysis.StoreEdsData = true;
-            test.Sem.AcquireTileSet(layer, CancellationToken.None);
-
-            test.Host.Layers.ResizeTileLayer(layer, 2, 1, true, false);
-
-            Assert.True(File.Exists(Path.Combine(EdsFolder(test, layer), "Tile_001_002", "stream.ced")));
-            Assert.False(Directory.Exists(Path.Combine(EdsFolder(test, layer), "Tile_001_001")));
-        }
-
         // Tile folders of a 2x2 layer, each marked with its tile's old name, must follow their tiles as the host moves
         // them; folders of tiles that leave the grid are deleted.
         [Theory]

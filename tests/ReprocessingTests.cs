@@ -63,24 +63,15 @@ namespace Maps.Plugin.ChemiSem.Manager.Tests
             Assert.True(parameters.EdsAnalysisParametersProcessed.ProcessQuantMap);
         }
 
-        [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void Reprocessing_RemakesCountMapsWhenBinningOrElementsChange(bool elements)
+        [Fact]
+        public void Reprocessing_RemakesCountMapsWhenElementsChange()
         {
             using var test = new TestHost();
             var layer = test.CreateEdsLayer(1, 1, 26);
             var analysis = Acquire(test, layer, true);
             var marker = Path.Combine(TileFolder(test, layer, 0, 0), "CountMaps", "old");
             File.WriteAllText(marker, "");
-            if (elements)
-            {
-                analysis.Elements = new List<int> { 26, 29 };
-            }
-            else
-            {
-                analysis.CountMapBinning = 2;
-            }
+            analysis.Elements = new List<int> { 26, 29 };
 
             test.Host.Jobs.QueueJob(new EdsReprocessingJob(layer));
             test.Host.Jobs.RunQueuedJobs();

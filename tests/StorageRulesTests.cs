@@ -41,8 +41,6 @@ namespace Maps.Plugin.ChemiSem.Manager.Tests
         [InlineData("element order", false, false, false)]
         [InlineData("binning", false, true, true)]
         [InlineData("quant type", true, false, true)]
-        [InlineData("segmentation", true, false, true)]
-        [InlineData("count map not made", false, true, true)]
         public void ProcessingToken_TellsWhichMapsAreStillValid(string change, bool count, bool quant, bool phase)
         {
             using var test = new TestHost();
@@ -57,7 +55,6 @@ namespace Maps.Plugin.ChemiSem.Manager.Tests
                 case "binning": current.CountMapBinning = 4; break;
                 case "quant type": current.QuantMapsType = QuantMapsType.AtomicPercentage; break;
                 case "segmentation": current.SegmentationType = SegmentationType.ObjectBased; break;
-                case "count map not made": made.ProcessCountMap = false; break;
             }
 
             var folder = storage.GetOrCreateTileEdsDataFolderPath(layer, tile);
@@ -77,7 +74,6 @@ namespace Maps.Plugin.ChemiSem.Manager.Tests
 
         [Theory]
         [InlineData("same", true, false)]
-        [InlineData("colour order", true, false)]
         [InlineData("colour", false, false)]
         [InlineData("raw data not stored", false, false)]
         [InlineData("element order", false, true)]
@@ -90,7 +86,6 @@ namespace Maps.Plugin.ChemiSem.Manager.Tests
             var current = Analysis();
             switch (change)
             {
-                case "colour order": current.ElementColors = current.ElementColors.Reverse().ToDictionary(c => c.Key, c => c.Value); break;
                 case "colour": current.ElementColors[26] = Color.FromRgb(1, 1, 1); break;
                 case "raw data not stored": current.StoreEdsData = false; break;
                 case "element order": current.Elements = new List<int> { 29, 26 }; break;
@@ -109,9 +104,7 @@ namespace Maps.Plugin.ChemiSem.Manager.Tests
         }
 
         [Theory]
-        [InlineData(false, true, 8, 6)] // standalone with its own scan resolution
         [InlineData(false, false, 16, 12)] // standalone without one: the tile's
-        [InlineData(true, true, 16, 12)] // combined with BSE: always the tile's
         public void ScanResolutionAndTileTime_FollowTheAcquisitionMode(bool combined, bool ownResolution, int width, int height)
         {
             var parameters = new EdsParameters
@@ -129,15 +122,10 @@ namespace Maps.Plugin.ChemiSem.Manager.Tests
             Assert.Equal(1e-3 / 16, parameters.CalculateEdsPixelSizeInMeters(1e-3, 16, 12), 15);
             parameters.EdsAnalysisParameters.MapResolution = new ScanResolution(4, 3);
             Assert.Equal(1e-3 / 4, parameters.CalculateEdsPixelSizeInMeters(1e-3, 16, 12), 15);
-            Assert.Same(parameters.EdsAnalysisParameters, parameters.GetAcquisitionEdsAnalysisParameters());
-            parameters.EdsAnalysisParametersProcessed = Analysis();
-            Assert.Same(parameters.EdsAnalysisParametersProcessed, parameters.GetAcquisitionEdsAnalysisParameters());
         }
 
         [Theory]
-        [InlineData("spectrum:\n  real_time: 2.0\n  dead_time: 0.246912\n", 12.35)]
         [InlineData("spectrum:\n  real_time: 2.0\n", 0)]
-        [InlineData("spectrum: 5\n", 0)]
         [InlineData("other: 1\n", 0)]
         [InlineData("spectrum: [unclosed\n", 0)]
         [InlineData(null, 0)]

@@ -1,4 +1,3 @@
-using Maps.Plugin.ChemiSem.Manager.Interfaces;
 using Maps.Plugin.SEM.API.Injectables;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Services.Layers.DataCache;
@@ -25,10 +24,10 @@ namespace Maps.Plugin.ChemiSem.Manager.SemAPI_injectables
         {
             // Only these properties change the image count, so other changes raise no event.
             if (e.PropertyName == nameof(EdsParameters.PerformEdsAcquisition)
-                || e.PropertyName == nameof(IEdsAnalysisParameters.Elements)
-                || e.PropertyName == nameof(IEdsAnalysisParameters.ProcessQuantMap)
-                || e.PropertyName == nameof(IEdsAnalysisParameters.ProcessCountMap)
-                || e.PropertyName == nameof(IEdsAnalysisParameters.ProcessPhaseMap))
+                || e.PropertyName == nameof(EdsAnalysisParameters.Elements)
+                || e.PropertyName == nameof(EdsAnalysisParameters.ProcessQuantMap)
+                || e.PropertyName == nameof(EdsAnalysisParameters.ProcessCountMap)
+                || e.PropertyName == nameof(EdsAnalysisParameters.ProcessPhaseMap))
             {
                 ExternalAcquisitionInfoChanged?.Invoke(this, EventArgs.Empty);
             }

@@ -180,7 +180,7 @@ namespace Maps.Plugins.Interfaces
         }
 
         // Gives the removed channel's index, or -1 when the layer has no such channel.
-        public int RemoveChannel(Guid channelGuid)
+        internal int RemoveChannel(Guid channelGuid)
         {
             var index = channels.FindIndex(c => c.Guid == channelGuid);
             if (index >= 0)
@@ -280,7 +280,7 @@ namespace Maps.Plugins.Interfaces
         public bool IsDestroyed { get; set; }
 
         // Marks every tile as not acquired, not queued and not in progress.
-        public void ClearTileStates()
+        internal void ClearTileStates()
         {
             foreach (var tile in tiles)
             {

@@ -12,7 +12,6 @@ namespace Maps.Plugins.Interfaces.Services
     public interface IProject
     {
         Guid Guid { get; }
-        string Folder { get; }
     }
 
     public interface IApplicationService
@@ -106,7 +105,7 @@ namespace Maps.Plugins.Interfaces.Services
         }
 
         public Guid Guid { get; }
-        public string Folder { get; }
+        internal string Folder { get; }
     }
 
     public class ApplicationService : IApplicationService
@@ -182,13 +181,13 @@ namespace Maps.Plugins.Interfaces.Services
         internal static string GetLayerFolder(IApplicationService applicationService, ILayer layer, string name)
         {
             var project = applicationService.CurrentProject;
-            return project == null || layer == null ? null : Path.Combine(project.Folder, "Layers", layer.Guid.ToString(), name);
+            return project == null || layer == null ? null : Path.Combine(((Project)project).Folder, "Layers", layer.Guid.ToString(), name);
         }
 
         private string GetProjectDataPath(Guid pluginGuid)
         {
             var project = applicationService.CurrentProject;
-            return project == null ? null : Path.Combine(project.Folder, "PluginData", pluginGuid + ".xml");
+            return project == null ? null : Path.Combine(((Project)project).Folder, "PluginData", pluginGuid + ".xml");
         }
     }
 
@@ -204,7 +203,7 @@ namespace Maps.Plugins.Interfaces.Services
         public event EventHandler<TileLayerResizedEventArgs> TileLayerResized;
         public event EventHandler<ChannelGroupChangeEventArgs> ChannelGroupPropertyChanged;
 
-        public T AddLayer<T>(T layer) where T : MultiChannelLayer
+        internal T AddLayer<T>(T layer) where T : MultiChannelLayer
         {
             layers.Add(layer);
             layer.ChannelGroupPropertyChanged += (group, propertyName) =>

@@ -17,8 +17,6 @@ namespace Maps.Common.PerseusBase
 
     public interface IJob : INotifyPropertyChanged
     {
-        string DisplayName { get; }
-        Guid PluginGuid { get; }
         JobState JobState { get; }
         double Progress { get; }
         bool CanBeStarted { get; }
@@ -32,7 +30,6 @@ namespace Maps.Common.PerseusBase
     public interface IQueryTileLayerJob : IJob
     {
         bool Contains(Guid layerGuid);
-        bool ContainsAnotherLayerExcept(Guid layerGuid);
     }
 
     // Marks a job that its job manager saves with the project and restores.
@@ -42,22 +39,10 @@ namespace Maps.Common.PerseusBase
 
     public interface IJobEngine
     {
-        Guid EngineGuid { get; }
-        bool UsesMicroscope { get; }
         bool CanStart { get; }
-        bool SupportsStop { get; }
-        JobState State { get; }
-        double Progress { get; }
-        string CurrentActivityDescription { get; }
-        IJob CurrentJob { get; }
 
-        event EventHandler CanStartChanged;
-        event EventHandler StateChanged;
-        event EventHandler ProgressChanged;
         event EventHandler Stopped;
         event EventHandler Completed;
-        event EventHandler CurrentActivityDescriptionChanged;
-        event EventHandler<WarningEventArgs> Warning;
         event EventHandler<JobErrorEventArgs> Error;
 
         bool CanServeJob(IJob job);

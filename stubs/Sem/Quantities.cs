@@ -15,8 +15,8 @@ namespace Fei.Common.Quantities
             Unit = unit;
         }
 
-        public double Value { get; }
-        public TimeUnit Unit { get; }
+        private double Value { get; }
+        private TimeUnit Unit { get; }
 
         public double Seconds => Value * Unit switch
         {

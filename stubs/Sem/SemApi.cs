@@ -20,9 +20,6 @@ namespace Maps.Plugin.SEM.API.Injectables
     // Actions run by the SEM plug-in around a tile set's acquisition and around each tile's scan.
     public interface IExternalAcquisitionActions
     {
-        Guid Id { get; }
-        event EventHandler<double> ProgressChanged;
-        event EventHandler<string> CurrentActivityDescriptionChanged;
         bool ForTileSet(Guid tileLayerGuid);
         void PerformTileSetPreAcquisitionAction(Guid tileLayerGuid, CancellationToken cancellationToken);
         void PerformTileSetPostAcquisitionAction(Guid tileLayerGuid, SemAcquisitionResult semAcquisitionResult, CancellationToken cancellationToken);
@@ -32,13 +29,11 @@ namespace Maps.Plugin.SEM.API.Injectables
 
     public interface IExternalTileSetCopyHandler
     {
-        Guid Id { get; }
         void Copy(ITileLayer originalTileSet, ITileLayer newTileSet);
     }
 
     public interface IExternalTileTimeEstimation
     {
-        Guid Id { get; }
         event EventHandler<Guid> TimeEstimationChanged;
         TimeSpan GetEstimatedTimeForTile(Guid tileSetId);
     }
@@ -48,20 +43,16 @@ namespace Maps.Plugin.SEM.API.Injectables
         event EventHandler<Guid> ValidationRequested;
         bool CanAcquire(Guid tileSetId, out string reasonCannotAcquire);
         List<Size> FilterScanResolutionsIfNeeded(Guid tileSetId, List<Size> existingResolutions);
-        bool Is16BitAcquisitionForced(Guid tileSetId, out string reason);
-        bool IsAutoContrastDisabled(Guid tileSetId, out string reason, out Action<Guid> revertChangeAction);
     }
 
     public interface IExternalAcquisitionInfo
     {
-        Guid Id { get; }
         event EventHandler ExternalAcquisitionInfoChanged;
         int NumberOfImagesToAcquire(ITileLayer tileLayer);
     }
 
     public interface IExternalDiskSpaceEstimation
     {
-        Guid Id { get; }
         event EventHandler DiskSpaceEstimationChanged;
         DataSize GetSpaceEstimation(ITileLayer tileLayer);
     }
@@ -73,7 +64,6 @@ namespace Fei.SharedProjects.Contracts.ChemiSem.General
     public interface IExternalTileSetTemplateManager
     {
         bool CanServe(ITileSetTemplate template);
-        bool CanServe(Guid guid);
         void OnLoadTemplate(ITileSetTemplate template);
         void OnSaveTemplate(ITileSetTemplate template);
         void ApplyTemplateToTileSet(ITileLayer tileLayer, object externallParameters);
