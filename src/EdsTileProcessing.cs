@@ -281,13 +281,13 @@ namespace Maps.Plugin.ChemiSem.Manager
 
                     if (normalizationAction == NormalizationAction.Normalize)
                     {
-                        // For example, a tile factor of 40 against a tile-set maximum of 200 gives
-                        // a multiplier of 0.2, which dims this tile relative to the brightest one.
-                        var maxValue = tileSetNormalizationData.GetTileSetMaxIntensityValue(atomicNumber, edsMap);
+                        // For example, a tile factor of 40 against a tile-set maximal factor of 200
+                        // gives a multiplier of 0.2, which dims this tile relative to the brightest one.
+                        var maxNormalizationFactor = tileSetNormalizationData.GetMaximalTileSetNormalizationFactor(atomicNumber, edsMap);
                         var normalizationFactor = tileSetNormalizationData.GetTileNormalizationFactor(tile, atomicNumber, edsMap);
-                        var brightnessMultiplier = normalizationFactor / maxValue;
+                        var brightnessMultiplier = normalizationFactor / maxNormalizationFactor;
                         loggingService.LogTrace(typeof(EdsTileProcessing), $"EDS normalization {tileLayer.IdentifyTileLayerAndTile(tile)}: Element - {(Element)atomicNumber}, " +
-                                                           $"Map - {edsMap}, Values[{normalizationFactor} / {maxValue} = {brightnessMultiplier}]");
+                                                           $"Map - {edsMap}, Values[{normalizationFactor} / {maxNormalizationFactor} = {brightnessMultiplier}]");
 
                         // A multiplier within 0.001 of 1 leaves the image unchanged and no rewrite
                         // happens. The tile is still flagged as normalized below.

@@ -77,12 +77,13 @@ namespace Maps.Plugin.ChemiSem.Manager
                     {
                         foreach (var kvp in channelManager.GetElementChannelsForMap(imageLayer, EdsMapType.Quant))
                         {
-                            // Image-layer channels are skipped unless they carry a max value and a
-                            // normalized flag that is true. bool.Parse and the later lookups of
-                            // the factor and element keys throw on a bad or absent entry, which
-                            // aborts the whole list through the catch below.
+                            // Image-layer channels are skipped unless they carry a max value, a
+                            // normalization factor and a normalized flag that is true. bool.Parse
+                            // throws on a bad flag, which aborts the whole list through the catch
+                            // below.
                             if (!kvp.Value.Metadata.ContainsKey(MaxValueKey) ||
                                 !kvp.Value.Metadata.ContainsKey(IsNormalizedKey) ||
+                                !kvp.Value.Metadata.ContainsKey(MaxNormalizationFactorKey) ||
                                 !bool.Parse(kvp.Value.Metadata[IsNormalizedKey]) ||
                                 !float.TryParse(kvp.Value.Metadata[MaxValueKey], NumberStyles.Float, CultureInfo.InvariantCulture, out var maxValue) ||
                                 !float.TryParse(kvp.Value.Metadata[MaxNormalizationFactorKey], NumberStyles.Float, CultureInfo.InvariantCulture, out var maxNormalizationFactor))

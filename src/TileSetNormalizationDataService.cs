@@ -432,10 +432,10 @@ namespace Maps.Plugin.ChemiSem.Manager
             // Also persist the normalized state into the appropriate channel definitions in the case of quant maps
             if (mapType == EdsMapType.Quant)
             {
-                // For quant maps the same flag is also written to every element channel of the
-                // layer, not only to the channel of the given atomic number.
+                // For quant maps the same flag is also written to the channel of the given atomic
+                // number.
                 var channels = this.channelsManager.GetElementChannelsForMap(tileLayer, EdsMapType.Quant);
-                foreach (var channelKV in channels)
+                foreach (var channelKV in channels.Where(c => c.Key == atomicNumber))
                 {
                     channelKV.Value.SetMetadata(normalizedAttribute, normalized.ToString());
                     channelKV.Value.ApplyChanges();

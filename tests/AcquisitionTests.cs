@@ -218,9 +218,22 @@ namespace Maps.Plugin.ChemiSem.Manager.Tests
                 return xml.SelectNodes("//Count/State/Element").Cast<XmlElement>().Select(e => bool.Parse(e.GetAttribute("Normalized")));
             }).ToArray();
 
+            // the second tile holds the largest normalization factor, but not the largest intensity
+            foreach (var (t, values) in new[] { (0, ("8", "0.5")), (1, ("4", "1")) })
+            {
+                var path = Path.Combine(TileFolder(test, layer, layer.Tiles[0, t]), "tileNormalization.xml");
+                var xml = new XmlDocument();
+                xml.Load(path);
+                var data = (XmlElement)xml.SelectSingleNode("//Count/Data/Element");
+                data.SetAttribute("MaxIntensityValue", values.Item1);
+                data.SetAttribute("NormalizationFactor", values.Item2);
+                xml.Save(path);
+            }
+
             Assert.Equal(1, test.Host.Jobs.RunQueuedJobs());
             Assert.Equal(new[] { true, true }, States());
-            Assert.Contains(Enumerable.Range(0, images.Length), i => !SamePixels(images[i], originals[i]));
+            Assert.False(SamePixels(images[0], originals[0]));
+            Assert.True(SamePixels(images[1], originals[1]));
             Assert.True(p.EdsProcessingCompleted);
 
             p.EdsAnalysisParameters.NormalizeMaps = false;

@@ -40,19 +40,21 @@ namespace Maps.Plugin.ChemiSem.Manager.Tests
         {
             using var test = new TestHost();
             var image = test.Host.CreateImageLayer("Image");
-            var analysis = new EdsAnalysisParameters { Elements = new List<int> { 26, 29, 14 }, ProcessQuantMap = true };
+            var analysis = new EdsAnalysisParameters { Elements = new List<int> { 28, 26, 29, 14 }, ProcessQuantMap = true };
             test.Plugin.ChannelsManager.PrepareTileLayerChannelsIfNeeded(image, analysis);
             var channels = test.Plugin.ChannelsManager.GetElementChannelsForMap(image, EdsMapType.Quant);
             void SetMetadata(int element, string maxValue, string normalized, string factor)
             {
                 channels[element].SetMetadata("MaxValue", maxValue);
                 channels[element].SetMetadata("Normalized", normalized);
-                channels[element].SetMetadata("MaxNormalizationFactor", factor);
+                if (factor != null)
+                    channels[element].SetMetadata("MaxNormalizationFactor", factor);
             }
 
             SetMetadata(26, "0.2", "True", "0.5");
             SetMetadata(29, "0.6", "True", "1");
             SetMetadata(14, "0.9", "False", "1");
+            SetMetadata(28, "0.4", "True", null);
 
             var list = await test.Plugin.ConcentrationService.ConstructElementListEntries(image, null);
 

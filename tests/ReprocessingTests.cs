@@ -191,7 +191,7 @@ namespace Maps.Plugin.ChemiSem.Manager.Tests
         public void NormalizationData_StateResetKeepsValuesAndSetupClearsOnlyFlaggedMaps()
         {
             using var test = new TestHost();
-            var layer = test.CreateEdsLayer(1, 1, 26);
+            var layer = test.CreateEdsLayer(1, 1, 26, 29);
             var analysis = test.Parameters(layer).EdsAnalysisParameters;
             analysis.ProcessQuantMap = true;
             test.Plugin.ChannelsManager.PrepareTileLayerChannelsIfNeeded(layer, analysis);
@@ -213,7 +213,9 @@ namespace Maps.Plugin.ChemiSem.Manager.Tests
                 var data = service.GetTilSetNormalizationData(layer);
                 Assert.True(data.IsNormalized(tile, 26, EdsMapType.Count));
                 Assert.Equal(2.5, data.GetTileSetMaxIntensityValue(26, EdsMapType.Count));
-                Assert.Equal("True", test.Plugin.ChannelsManager.GetElementChannelsForMap(layer, EdsMapType.Quant)[26].Metadata["Normalized"]);
+                var quantChannels = test.Plugin.ChannelsManager.GetElementChannelsForMap(layer, EdsMapType.Quant);
+                Assert.Equal("True", quantChannels[26].Metadata["Normalized"]);
+                Assert.DoesNotContain("Normalized", quantChannels[29].Metadata.Keys);
 
                 service.ResetNormalizationState(layer);
                 data = service.GetTilSetNormalizationData(layer);
