@@ -34,6 +34,7 @@ namespace Maps.Plugin.ChemiSem.Manager
         ITileLayer currentTileLayer;
         IEdsParameters currentEdsParameters;
         CancellationToken currentCancellationToken;
+        CancellationTokenRegistration cancellationRegistration;
 
         public EdsAcquisitionActions(IEdsAcquisitionService edsAcquisitionService,
                                      IEdsAcquisitionProcessingService edsProcessingService,
@@ -76,9 +77,10 @@ namespace Maps.Plugin.ChemiSem.Manager
             // that is: TileSet is the top level tile layer, so, Layer = Tile Layer.
 
             currentCancellationToken = cancellationToken;
-            // A callback is registered on every tileset call. Cancelling the token stops the EDS
-            // acquisition even while a scan is running.
-            cancellationToken.Register(() => { OnCancel(); });
+            // A callback is registered on every tileset call, replacing the earlier one. Cancelling
+            // the token stops the EDS acquisition even while a scan is running.
+            cancellationRegistration.Dispose();
+            cancellationRegistration = cancellationToken.Register(() => { OnCancel(); });
 
             GetTileLayerData(tileLayerGuid, out currentTileLayer, out currentEdsParameters);
 
@@ -129,9 +131,10 @@ namespace Maps.Plugin.ChemiSem.Manager
             // that is: Tile is the top level tile layer, so, Layer = Tile Layer.
 
             currentCancellationToken = cancellationToken;
-            // A callback is also registered for each tile, so one token reused across many tiles
-            // collects one callback per tile. All of them call CancelAcquisition.
-            cancellationToken.Register(() => { OnCancel(); });
+            // A callback is also registered for each tile, replacing the earlier one, so one token
+            // reused across many tiles holds one callback that calls CancelAcquisition.
+            cancellationRegistration.Dispose();
+            cancellationRegistration = cancellationToken.Register(() => { OnCancel(); });
 
             // The layer and parameters are reloaded for each tile. The post-tile and post-tileset
             // actions have no such lookup of their own and rely on these fields.

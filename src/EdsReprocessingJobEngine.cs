@@ -30,6 +30,7 @@ namespace Maps.Plugin.ChemiSem.Manager
 		private ITileLayer tileLayer;
 		private bool stopRequested;
 		private CancellationTokenSource cancellationTokenSource;
+		private readonly object cancellationLock = new object();
 
 		private string currentActivityDescription = string.Empty;
 
@@ -114,7 +115,10 @@ namespace Maps.Plugin.ChemiSem.Manager
 			this.CurrentActivityDescription = "Stopping...";
 			this.State = JobState.Stopping;
 			this.stopRequested = true;
-			this.cancellationTokenSource?.Cancel();
+			lock (this.cancellationLock)
+			{
+				this.cancellationTokenSource?.Cancel();
+			}
 		}
 
 		public bool SupportsStop => true;
@@ -174,9 +178,13 @@ namespace Maps.Plugin.ChemiSem.Manager
 			try
 			{
 				// Creates a fresh source for each run, because a source that was cancelled by an
-				// earlier Stop cannot be reset.
-				this.cancellationTokenSource?.Dispose();
-				this.cancellationTokenSource = new CancellationTokenSource();
+				// earlier Stop cannot be reset. The lock keeps Stop from cancelling the old one
+				// after it is disposed.
+				lock (this.cancellationLock)
+				{
+					this.cancellationTokenSource?.Dispose();
+					this.cancellationTokenSource = new CancellationTokenSource();
+				}
 
 				IEdsParameters edsParameters = this.tileLayerDataCache.GetParameters(this.tileLayer);
 

@@ -90,9 +90,8 @@ namespace Maps.Plugin.ChemiSem.Manager
                         break;
                     }
 
-                    // Strings also implement IEnumerable, so a string value is printed character
-                    // by character.
-                    case IEnumerable enumerable:
+                    // Strings also implement IEnumerable; they print whole, as the default does.
+                    case IEnumerable enumerable when !(kvp.Value is string):
                     {
                         foreach (object item in enumerable)
                         {

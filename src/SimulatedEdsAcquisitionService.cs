@@ -39,8 +39,8 @@ namespace Maps.Plugin.ChemiSem.Manager
 
 		public void StartEdsAcquisition(ITileLayer tileLayer, ITile tile)
 		{
-			// Any acquisition already in progress is replaced without being disposed, so its timer
-			// keeps running.
+			// Any acquisition already in progress is disposed and replaced, so its timer stops.
+			this.currentTileEdsAcquisition?.Dispose();
 			this.currentTileEdsAcquisition = new SimulatedEdsTileAcquisition();
 			this.AcquisitionInProgressChnged?.Invoke(this, true);
 		}
@@ -115,6 +115,7 @@ namespace Maps.Plugin.ChemiSem.Manager
 		{
 			if (!this.disposed)
 			{
+				this.currentTileEdsAcquisition?.Dispose();
 				this.disposed = true;
 			}
 		}

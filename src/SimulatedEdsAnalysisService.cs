@@ -68,7 +68,10 @@ namespace Maps.Plugin.ChemiSem.Manager
 					// Text starts at offset 100,100, so on images 100 pixels or smaller in either
 					// side the label falls outside the image.
 					RectangleF layoutRectangle = new RectangleF(100f, 100f, (float)width, (float)height);
-					graphics.FillRegion(Brushes.Gray, new Region(new Rectangle(0, 0, width, height)));
+					using (var region = new Region(new Rectangle(0, 0, width, height)))
+					{
+						graphics.FillRegion(Brushes.Gray, region);
+					}
 					// Font size is a fifth of the height with integer division, e.g. 512 gives
 					// 102; heights under 5 give size 0 and Font throws.
 					using (Font font = new Font("Tahoma", (float)(height / 5), FontStyle.Bold))
@@ -84,10 +87,13 @@ namespace Maps.Plugin.ChemiSem.Manager
 				}
 
 				BitmapData bitmapData = b.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.ReadOnly, b.PixelFormat);
-				// Assumes rows are exactly width*3 bytes; 24-bit bitmap rows are padded to a
-				// multiple of 4 bytes, so widths not divisible by 4 copy skewed data.
+				// 24-bit bitmap rows are padded to a multiple of 4 bytes, so each row is copied
+				// from its stride into width*3 bytes.
 				var bytes = new byte[width * height * 3];
-				Marshal.Copy(bitmapData.Scan0, bytes, 0, width * height * 3);
+				for (int row = 0; row < height; row++)
+				{
+					Marshal.Copy(bitmapData.Scan0 + row * bitmapData.Stride, bytes, row * width * 3, width * 3);
+				}
 
 				return bytes;
 			}

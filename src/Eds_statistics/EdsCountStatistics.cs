@@ -39,6 +39,7 @@ namespace Maps.Plugin.ChemiSem.Manager.Eds_statistics
                 if (!Maps.Common.Types.Decimal.DoubleEqualsWithPrecision(detectorDeadTime, value, 2))
                 {
                     detectorDeadTime = value;
+                    OnPropertyChanged();
                 }
             }
         }

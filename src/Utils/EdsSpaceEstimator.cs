@@ -72,9 +72,6 @@ namespace Maps.Plugin.ChemiSem.Manager.Utils
                             object target = mapSizes;
                             long value = await CalculateEdsMapsSize(tileLayer, edsParameters);
                             property.SetValue(target, value);
-                            // A computed estimate resets the running total of space already used,
-                            // even when an earlier map type added to it.
-                            spaceForAdded = 0;
                         }
                     }
                 }
